@@ -30,7 +30,13 @@ namespace PPTControl.Tests
             info.WorkingDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
             info.EnvironmentVariables["PORT"] = url.Port.ToString();
             this.server = Process.Start(info);
-            waitFor(() => new TcpClient(url.Host, url.Port).Connected);
+            waitFor(() =>
+            {
+                using (new TcpClient(url.Host, url.Port))
+                {
+                    return true;
+                }
+            });
             var created = new ManualResetEvent(false);
             this.thread = new Thread(() =>
             {

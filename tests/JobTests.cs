@@ -116,6 +116,11 @@ namespace PPTControl.Tests
                 program.image.clear();
                 program.send("{'actionType':'show'}");
                 Harness.waitFor(() => program.form.Visible && program.red(200, 200));
+                //a stroke shows a hidden window too
+                program.send("{'actionType':'hide'}");
+                Harness.waitFor(() => !program.form.Visible);
+                program.pen(100, 300);
+                Harness.waitFor(() => program.form.Visible);
             }
         }
 

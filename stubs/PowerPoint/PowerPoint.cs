@@ -160,7 +160,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             return effects.Length > 0 && effects[0] != "click";
         }
 
-        public void GotoSlide(int Index, MsoTriState ResetSlide = MsoTriState.msoTrue)
+        public void GotoSlide(int Index, MsoTriState ResetSlide)
         {
             this.slide(Index);
             this.position = Index;
@@ -184,7 +184,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             }
             else if (this.position < this.presentation.effects.Count)
             {
-                this.GotoSlide(this.position + 1);
+                this.GotoSlide(this.position + 1, MsoTriState.msoTrue);
             }
         }
 
@@ -196,7 +196,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             }
             else if (this.position > 1)
             {
-                this.GotoSlide(this.position - 1);
+                this.GotoSlide(this.position - 1, MsoTriState.msoTrue);
                 this.click = this.GetClickCount();
             }
         }

@@ -25,6 +25,16 @@ namespace PPTControl.Tests
 
         public Harness()
         {
+            //now and then the client's move to websocket stalls, and no order reaches it after: start a new one
+            for (int tries = 1; !this.start(); tries++)
+            {
+                this.server.Kill();
+                Assert.True(tries < 3, "the program did not log in");
+            }
+        }
+
+        private bool start()
+        {
             Uri url = new Uri(ConfigurationManager.AppSettings["socketUrl"]);
             var info = new ProcessStartInfo("node", "stubs/server.js") { UseShellExecute = false, RedirectStandardInput = true };
             info.WorkingDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
@@ -44,11 +54,13 @@ namespace PPTControl.Tests
                 created.Set();
                 System.Windows.Forms.Application.Run(this.form);
             });
+            this.thread.IsBackground = true;
             this.thread.Start();
             created.WaitOne();
             this.bitmap = new Bitmap(this.form.Width, this.form.Height);
             typeof(ImageManager).GetField("formGraphics", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this.image, Graphics.FromImage(this.bitmap));
-            waitFor(() => (string)get(this.socket, "id") != "");
+            var client = (Quobject.SocketIoClientDotNet.Client.Socket)get(this.socket, "socket");
+            return until(() => (string)get(this.socket, "id") != "" && client.Io().EngineSocket.Transport.Name == "websocket", 10);
         }
 
         public static object get(object owner, string field)
@@ -56,7 +68,7 @@ namespace PPTControl.Tests
             return owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
-        public static void waitFor(Func<bool> done, int seconds = 10)
+        public static bool until(Func<bool> done, int seconds)
         {
             var clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < seconds)
@@ -65,7 +77,7 @@ namespace PPTControl.Tests
                 {
                     if (done())
                     {
-                        return;
+                        return true;
                     }
                 }
                 catch (Exception)
@@ -73,7 +85,12 @@ namespace PPTControl.Tests
                 }
                 Thread.Sleep(50);
             }
-            Assert.True(done());
+            return false;
+        }
+
+        public static void waitFor(Func<bool> done)
+        {
+            Assert.True(until(done, 10));
         }
 
         public SocketManager socket

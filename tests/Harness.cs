@@ -25,16 +25,6 @@ namespace PPTControl.Tests
 
         public Harness()
         {
-            //now and then the client's move to websocket stalls, and no order reaches it after: start a new one
-            for (int tries = 1; !this.start(); tries++)
-            {
-                this.server.Kill();
-                Assert.True(tries < 3, "the program did not log in");
-            }
-        }
-
-        private bool start()
-        {
             Uri url = new Uri(ConfigurationManager.AppSettings["socketUrl"]);
             var info = new ProcessStartInfo("node", "stubs/server.js") { UseShellExecute = false, RedirectStandardInput = true };
             info.WorkingDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
@@ -59,8 +49,7 @@ namespace PPTControl.Tests
             created.WaitOne();
             this.bitmap = new Bitmap(this.form.Width, this.form.Height);
             typeof(ImageManager).GetField("formGraphics", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this.image, Graphics.FromImage(this.bitmap));
-            var client = (Quobject.SocketIoClientDotNet.Client.Socket)get(this.socket, "socket");
-            return until(() => (string)get(this.socket, "id") != "" && client.Io().EngineSocket.Transport.Name == "websocket", 10);
+            waitFor(() => (string)get(this.socket, "id") != "");
         }
 
         public static object get(object owner, string field)
@@ -68,16 +57,16 @@ namespace PPTControl.Tests
             return owner.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
-        public static bool until(Func<bool> done, int seconds)
+        public static void waitFor(Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < seconds)
+            while (clock.Elapsed.TotalSeconds < 10)
             {
                 try
                 {
                     if (done())
                     {
-                        return true;
+                        return;
                     }
                 }
                 catch (Exception)
@@ -85,12 +74,7 @@ namespace PPTControl.Tests
                 }
                 Thread.Sleep(50);
             }
-            return false;
-        }
-
-        public static void waitFor(Func<bool> done)
-        {
-            Assert.True(until(done, 10));
+            Assert.True(done());
         }
 
         public SocketManager socket

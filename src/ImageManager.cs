@@ -89,6 +89,7 @@ namespace PPTControl
             {
                 formGraphics.DrawBezier(pen, points[i], points[++i], points[++i], points[++i]);
             }
+            pen.Dispose();
         }
 
         private DrawPen drawPre(JObject action)
@@ -119,7 +120,7 @@ namespace PPTControl
             }
             //添加起始点
             Point pp1 = pointArr[0];
-            Point pp2 = pointArr[1];
+            Point pp2 = pointArr.Count > 1 ? pointArr[1] : pp1;
             penPath.points.Add(pp1);
             penPath.points.Add(pp1);
             //添加中间点
@@ -155,7 +156,8 @@ namespace PPTControl
 
         public void cancel(int page)
         {
-            List<DrawPen> temp = this.pptPath[page];
+            List<DrawPen> temp;
+            this.pptPath.TryGetValue(page, out temp);
             if (temp != null && temp.Count > 0)
             {
                 temp.RemoveAt(temp.Count - 1);

@@ -96,6 +96,7 @@ namespace PPTControl
                     break;
                 case "close":
                     this.presentation.Close();
+                    this.presentation = null;
                     this.imageManager.reset();
                     //停止播放自动清除绘图
                     break;

@@ -58,6 +58,9 @@ namespace PPTControl.Tests
                 program.pen(100, 100);
                 //width 4 on the phone is 8 on the screen
                 Harness.waitFor(() => program.strokes(1) == 1 && program.red(200, 203) && program.white(200, 207));
+                //a tap is a stroke of one point
+                program.send("{'actionType':'imageOperate','operate':'pen','points':{'type':'pen','color':'rgb(255,0,0)','width':4,'path':[{'x':300,'y':300}]}}");
+                Harness.waitFor(() => program.strokes(1) == 2);
             }
         }
 
@@ -98,9 +101,10 @@ namespace PPTControl.Tests
                 program.control("next", 1, 0);
                 program.pen(100, 100);
                 Harness.waitFor(() => program.strokes(2) == 1);
+                var presentation = program.presentation;
                 program.send("{'actionType':'close'}");
                 Harness.waitFor(() => program.strokes(1) + program.strokes(2) == 0);
-                Assert.Throws<InvalidOperationException>(() => program.presentation.SlideShowWindow);
+                Assert.Throws<InvalidOperationException>(() => presentation.SlideShowWindow);
             }
         }
 

@@ -182,9 +182,9 @@ namespace PPTControl
             if (pptPath.ContainsKey(page))
             {
                 List<DrawPen> temp = pptPath[page];
-                foreach (DrawPen summoner in temp)
+                foreach (DrawPen penPath in temp)
                 {
-                    this.drawPen(summoner);
+                    this.drawPen(penPath);
                 }
             }
         }

@@ -126,8 +126,7 @@ namespace PPTControl
             //添加中间点
             if (pointArr.Count > 2)
             {
-                Point mp = this.getMiddlePoint(pp1, pp2);
-                pp2 = mp;
+                pp2 = this.getMiddlePoint(pp1, pp2);
             }
             penPath.points.Add(pp2);
             penPath.points.Add(pp2);
